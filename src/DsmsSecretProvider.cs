@@ -136,7 +136,7 @@ namespace DsmsHelper
                 foreach (var storageSecret in GetManagedSecrets().ManagedStorageSecrets.Where(x => x.SourceLocation.Contains(inputString)))
                 {
                     List<string> uriParts = storageSecret.SourceLocation.Split('/').ToList();
-                    string resourceId = uriParts[uriParts.Count - 2];
+                    string resourceId = uriParts[uriParts.Count - 1];
                     DsmsTracer.Trace.LogInfo("Found storage secret URI with resource id " + resourceId +
                                              " and location " + storageSecret.SourceLocation);
                     // Add throws on a duplicate resource id, which aborts the whole lookup through
