@@ -73,7 +73,7 @@ namespace DsmsHelperExample
         /// </summary>
         public void LogException(Exception exception, string format = null, params object[] args)
         {
-            this.Write("ERROR", (format == null ? string.Empty : string.Format(format, args) + " ") + exception.Message);
+            this.Write("ERROR", (format == null ? string.Empty : Format(format, args) + " ") + exception.Message);
         }
 
         /// <summary>
@@ -97,7 +97,15 @@ namespace DsmsHelperExample
 
         private void Write(string level, string format, params object[] args)
         {
-            Console.Error.WriteLine("[{0}] {1} {2}", this.logContext, level, args.Length == 0 ? format : string.Format(format, args));
+            Console.Error.WriteLine("[{0}] {1} {2}", this.logContext, level, Format(format, args));
+        }
+
+        /// <summary>
+        /// A message with no arguments is taken as it is, so braces in it need no escaping.
+        /// </summary>
+        private static string Format(string format, object[] args)
+        {
+            return args.Length == 0 ? format : string.Format(format, args);
         }
     }
 }

@@ -69,8 +69,7 @@ namespace Microsoft.WindowsAzure.Security.CredentialsManagement.Client
         /// </summary>
         public ManagedSecrets GetManagedSecrets()
         {
-            string text = ReadSecretsFile();
-            return text == null ? null : JsonSerializer.Deserialize<ManagedSecrets>(text, JsonOptions);
+            return Parse(ReadSecretsFile());
         }
 
         /// <summary>
@@ -111,11 +110,16 @@ namespace Microsoft.WindowsAzure.Security.CredentialsManagement.Client
             }
         }
 
+        private static ManagedSecrets Parse(string text)
+        {
+            return text == null ? null : JsonSerializer.Deserialize<ManagedSecrets>(text, JsonOptions);
+        }
+
         private static ManagedSecrets TryParse(string text)
         {
             try
             {
-                return text == null ? null : JsonSerializer.Deserialize<ManagedSecrets>(text, JsonOptions);
+                return Parse(text);
             }
             catch (JsonException)
             {
@@ -132,10 +136,15 @@ namespace Microsoft.WindowsAzure.Security.CredentialsManagement.Client
 
             try
             {
-                string text = ReadSecretsFile();
-                ManagedSecrets current = TryParse(text);
                 // A missing, unchanged or half-written file raises nothing; it is read again at the next poll.
-                if (this.pollTimer == null || current == null || text == this.lastText)
+                string text = ReadSecretsFile();
+                if (this.pollTimer == null || text == null || text == this.lastText)
+                {
+                    return;
+                }
+
+                ManagedSecrets current = TryParse(text);
+                if (current == null)
                 {
                     return;
                 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Threading;
 using Microsoft.WindowsAzure.Security.CredentialsManagement.Client;
 using Microsoft.WindowsAzure.Storage;
