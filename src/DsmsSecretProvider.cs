@@ -156,7 +156,7 @@ namespace DsmsHelper
             // caller.
             if (result.Count == 0)
             {
-                var exception = new ArgumentNullException("storage accounts information is not present in security configuration.");
+                var exception = new ArgumentNullException(nameof(inputString), "storage accounts information is not present in security configuration.");
                 DsmsTracer.Trace.LogException(exception);
                 throw exception;
             }
