@@ -131,11 +131,14 @@ namespace DsmsHelper
                 throw new ArgumentNullException(nameof(sourceLocation));
             }
 
-            // The factory may run more than once under contention, and each run subscribes to
-            // updates; GetOrAdd keeps only one result.
-            return CredentialsCache.GetOrAdd(
-                sourceLocation, 
-                (sl)=>new DsmsStorageCredentialsWinAzureStorage93(sl));
+            // The factory subscribes to updates, so it runs under the lock: only one instance is
+            // ever built for a location.
+            lock (CredentialsCache)
+            {
+                return CredentialsCache.GetOrAdd(
+                    sourceLocation, 
+                    (sl)=>new DsmsStorageCredentialsWinAzureStorage93(sl));
+            }
         }
 
         /// <summary>
@@ -310,7 +313,7 @@ namespace DsmsHelper
                 var secret  = GetStorageSecretForSourceLocation(state, sourceLocation, out accountName, out type, out secretVersion);
                 // Adds an instance for every location the service returns, not only those a caller
                 // asked for, so every managed storage secret gets subscribed.
-                var dsms = CredentialsCache.GetOrAdd(sourceLocation, (sl) => new DsmsStorageCredentialsWinAzureStorage93(sl));
+                var dsms = GetStorageCredentials(sourceLocation);
                 managedSecretsClient.Logger.Write($"Getting or Adding secret with sourcelocation: {sourceLocation} to the cache");
 
                 switch (type)
