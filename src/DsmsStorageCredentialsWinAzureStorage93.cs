@@ -319,9 +319,9 @@ namespace DsmsHelper
                 switch (type)
                 {
                     case ManagedStorageSecretType.SasKey:
-                        // A SAS is replaced only when the text changes, ignoring case, while a
-                        // storage key below is always written again.
-                        if (!dsms.StorageCredentials.SASToken.Equals(secret, StringComparison.InvariantCultureIgnoreCase))
+                        // A SAS is replaced only when the text changes, while a storage key below
+                        // is always written again.
+                        if (!dsms.StorageCredentials.SASToken.Equals(secret, StringComparison.Ordinal))
                         {
                             dsms.StorageCredentials.UpdateSASToken(secret);
                             managedSecretsClient.Logger.WriteLine($"SAS with sourcelocation {sourceLocation} has been updated");
