@@ -17,16 +17,16 @@ namespace DsmsHelper
                 string host = secretUri.Host;
                 // Only hosts containing "dsms.dsms." are accepted; any other secret URI is logged
                 // and rejected.
-                if (host.IndexOf("dsms.dsms.") == -1)
+                if (host.IndexOf(DsmsConstants.PreEndpointString) == -1)
                 {
                     // invalid uri.
-                    DsmsTracer.Trace.LogError("Invalid secret host {0} found. Does not contain {1} substring.", host, "dsms.dsms.");
+                    DsmsTracer.Trace.LogError("Invalid secret host {0} found. Does not contain {1} substring.", host, DsmsConstants.PreEndpointString);
                     throw new Exception("Invalid secret host found.");
                 }
 
                 // case 2 uri contain accountsas/storageSecert
 
-                if (secretUri.OriginalString.IndexOf("/storageaccounts/", StringComparison.OrdinalIgnoreCase) > -1)
+                if (secretUri.OriginalString.IndexOf(DsmsConstants.StorageAccountIdentifier, StringComparison.OrdinalIgnoreCase) > -1)
                 {
                     // storage account key
                     var accountName = secretUri.Segments[secretUri.Segments.Length - 1];
@@ -37,14 +37,14 @@ namespace DsmsHelper
 
                     // The suffix is added only when it differs from the SDK default, ignoring
                     // case, so default connection strings stay short.
-                    if (String.Compare(endpointSuffix, "core.windows.net",ignoreCase: true) != 0) // default is core.windows.net
+                    if (String.Compare(endpointSuffix, DsmsConstants.PublicAzureEndpoint,ignoreCase: true) != 0) // default is core.windows.net
                     {
                         storageAccountConnectionString += $";EndpointSuffix={endpointSuffix}";
                     }
 
                     return storageAccountConnectionString;
                 }
-                else if (secretUri.OriginalString.IndexOf("/accountsas/adhoc/", StringComparison.OrdinalIgnoreCase) > -1)
+                else if (secretUri.OriginalString.IndexOf(DsmsConstants.SasIdentifier, StringComparison.OrdinalIgnoreCase) > -1)
                 {
                     // get account name
                     var uriSegment = secretUri.Segments[secretUri.Segments.Length - 1];
