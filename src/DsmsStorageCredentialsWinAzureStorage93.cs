@@ -29,9 +29,9 @@ namespace DsmsHelper
                 StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Minus one millisecond, the value timers read as never firing.
+        /// The value timers read as never firing.
         /// </summary>
-        private static readonly TimeSpan InfiniteTimeSpan = TimeSpan.FromMilliseconds(-1);
+        private static readonly TimeSpan InfiniteTimeSpan = System.Threading.Timeout.InfiniteTimeSpan;
         #region static members
         /// <summary>
         /// Used to get and cache dsms storage credentials
