@@ -148,9 +148,8 @@ namespace DsmsHelper
                                     "Store Name:" + entry.StoreName + "\n"
                                 );
 
-                            var managedCertVersions = entry.Versions;
                             sb.Append("Versions: \n");
-                            foreach (var kvp in managedCertVersions)
+                            foreach (var kvp in entry.Versions)
                             {
                                 ManagedCertificateVersion item = kvp.Value;
                                 sb.Append(
@@ -181,12 +180,10 @@ namespace DsmsHelper
                                     "SourceLocation:" + entry.SourceLocation + " \n"
                                 );
 
-                            var managedStorageSecretsVersions = entry.Versions;
                             sb.Append("Versions: \n");
-                            foreach (var kvp in managedStorageSecretsVersions)
+                            foreach (var kvp in entry.Versions)
                             {
-                                ManagedStorageSecertVersion item = kvp.Value;
-                                sb.Append($"V: {item.Version}");
+                                sb.Append($"V: {kvp.Value.Version}");
                             }
 
                         }
@@ -211,12 +208,10 @@ namespace DsmsHelper
                                     "SourceLocation:" + entry.SourceLocation + " \n"
                                 );
 
-                            var adHocSecretVersions = entry.Versions;
                             sb.Append("Versions: \n");
-                            foreach (var kvp in adHocSecretVersions)
+                            foreach (var kvp in entry.Versions)
                             {
-                                AdHocSecertVersion item = kvp.Value;
-                                sb.Append($"V: {item.Version}");
+                                sb.Append($"V: {kvp.Value.Version}");
                             }
                         }
                     }
